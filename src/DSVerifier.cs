@@ -1,0 +1,161 @@
+namespace DSLibrary
+{
+    using System;
+    using System.Linq;
+    using System.Security.Cryptography.Pkcs;
+    using System.Security.Cryptography.X509Certificates;
+    using System.Xml;
+
+    /// <summary>
+    /// Provides methods for verifying digital signatures of XML documents.
+    /// </summary>
+    public static partial class DSVerifier
+    {
+        private const string SubjectAlternativeNameOid = "2.5.29.17";
+        private const string AllowedNamespacesOid = "1.2.840.113549.1.9.26.1";
+
+        public static void VerifyXMLSignature(XmlDocument xmlDoc)
+        {
+            try
+            {
+                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
+                namespaceManager.AddNamespace(au.le(29478), xmlDoc.DocumentElement.NamespaceURI);
+                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(au.le(29475), namespaceManager) as XmlElement;
+                if (signatureElement == null)
+                {
+                    throw new DSVerificationFailedException(au.le(29609));
+                }
+
+                byte[] digest = DSUtility.GetXMLDigest(xmlDoc);
+                ContentInfo contentInfo = new ContentInfo(digest);
+                SignedCms signedCms = new SignedCms(contentInfo, ax.lh(1) != 0);
+                byte[] encodedSignature = DSUtility.PEMDecode(signatureElement.InnerText);
+                signedCms.Decode(encodedSignature);
+                signedCms.CheckSignature(ax.lh(1) != 0);
+                if (signedCms.SignerInfos.Count > ax.lh(1))
+                {
+                    throw new DSVerificationFailedException(au.le(29626));
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new DSVerificationFailedException(string.Format(au.le(29666), ex.Message), ex);
+            }
+        }
+
+        public static bool TryVerifyXMLSignature(XmlDocument xmlDoc)
+        {
+            try
+            {
+                VerifyXMLSignature(xmlDoc);
+            }
+            catch (Exception)
+            {
+                return ax.lh(0) != 0;
+            }
+            return ax.lh(1) != 0;
+        }
+
+        public static bool TryVerifyXMLSignature(string inputFile)
+        {
+            try
+            {
+                VerifyXMLSignature(inputFile);
+            }
+            catch (Exception)
+            {
+                return ax.lh(0) != 0;
+            }
+            return ax.lh(1) != 0;
+        }
+
+        public static SignedCms GetXMLSignature(XmlDocument xmlDoc)
+        {
+            SignedCms signedCms = null;
+            try
+            {
+                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
+                namespaceManager.AddNamespace(au.le(29478), xmlDoc.DocumentElement.NamespaceURI);
+                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(au.le(29475), namespaceManager) as XmlElement;
+                if (signatureElement == null)
+                {
+                    throw new DSVerificationFailedException(au.le(29609));
+                }
+
+                signedCms = new SignedCms();
+                byte[] encodedSignature = DSUtility.PEMDecode(signatureElement.InnerText);
+                signedCms.Decode(encodedSignature);
+            }
+            catch (Exception)
+            {
+                signedCms = null;
+            }
+            return signedCms;
+        }
+
+        public static string GetAllowedNamespacesFromSignature(SignedCms signature, bool fromCounterSignature)
+        {
+            string allowedNamespaces = null;
+            r allowedEntry = null;
+
+            if (!fromCounterSignature)
+            {
+                X509Certificate2 certificate = signature.SignerInfos[ax.lh(0)].Certificate;
+                allowedNamespaces = GetAllowedNamespacesFromCertificate(certificate);
+                return allowedNamespaces;
+            }
+
+            var alternativeNamesOfCounterSigners = signature.SignerInfos[ax.lh(0)].CounterSignerInfos
+                .OfType<SignerInfo>()
+                .Select(signerInfo => signerInfo.Certificate)
+                .Where(certificate => certificate.Extensions.OfType<X509Extension>().Any(extension => extension.Oid.Value == au.le(29219)))
+                .Select(certificate => new q(certificate.Extensions.OfType<X509Extension>().First(extension => extension.Oid.Value == au.le(29219))));
+
+            foreach (q alternativeNames in alternativeNamesOfCounterSigners)
+            {
+                r entry = alternativeNames.od
+                    .Where(name => name.of != null && (int)name.oe == ax.lh(1))
+                    .FirstOrDefault(name => name.of.om.Value == au.le(29643));
+                if (entry != null && allowedEntry == null)
+                {
+                    allowedEntry = entry;
+                    continue;
+                }
+                if (entry != null)
+                {
+                    allowedEntry = null;
+                    break;
+                }
+            }
+
+            if (allowedEntry != null)
+            {
+                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.of.oo);
+            }
+            return allowedNamespaces;
+        }
+
+        public static string GetAllowedNamespacesFromCertificate(X509Certificate2 certificate)
+        {
+            string allowedNamespaces = null;
+            r allowedEntry = null;
+
+            X509Extension alternativeNameExtension = certificate.Extensions
+                .OfType<X509Extension>()
+                .FirstOrDefault(extension => extension.Oid.Value == au.le(29219));
+            if (alternativeNameExtension != null)
+            {
+                q alternativeNames = new q(alternativeNameExtension);
+                allowedEntry = alternativeNames.od
+                    .Where(name => name.of != null && (int)name.oe == ax.lh(1))
+                    .FirstOrDefault(name => name.of.om.Value == au.le(29643));
+            }
+
+            if (allowedEntry != null)
+            {
+                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.of.oo);
+            }
+            return allowedNamespaces;
+        }
+    }
+}
