@@ -180,7 +180,7 @@ namespace DSLibrary
             String base64String = Convert.ToBase64String(pkcs7);
 
             StringBuilder builder = new StringBuilder();
-            builder.Append(DSConstants.BEGIN_CERTIFICATE_MARKER);
+            builder.AppendLine(DSConstants.BEGIN_CERTIFICATE_MARKER);
 
             int i = 0;
             for (int j = 0; j < base64String.Length; j++)

@@ -43,6 +43,21 @@ namespace DSLibrary
             }
         }
 
+        public static void VerifyXMLSignature(string inputFile)
+        {
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.Load(inputFile);
+
+                VerifyXMLSignature(xmlDoc);
+            }
+            catch (Exception x)
+            {
+                throw new DSVerificationFailedException(string.Format("Could not verify XML file '{0}': {1}", inputFile, x.Message), x);
+            }
+        }
+
         public static bool TryVerifyXMLSignature(XmlDocument xmlDoc)
         {
             try

@@ -1,0 +1,8 @@
+namespace DSLibrary.Drawing
+{
+    public enum PictureType
+    {
+        // the signed document itself, as XML
+        Normal
+    }
+}

@@ -1,0 +1,31 @@
+using System.Security.Cryptography;
+
+namespace DSLibrary
+{
+    /// <summary>
+    /// One GeneralName of a subjectAltName extension.
+    /// </summary>
+    internal class r
+    {
+        // the GeneralName choice: its context tag number
+        internal GeneralNameChoice oe;
+
+        // only for an otherName, else null
+        internal OtherName of;
+    }
+
+    // the other choices keep their tag number without a name
+    internal enum GeneralNameChoice
+    {
+        OtherName = 0
+    }
+
+    internal class OtherName
+    {
+        // type-id
+        internal Oid om;
+
+        // the DER of the value inside its [0] wrapper
+        internal byte[] oo;
+    }
+}
