@@ -52,8 +52,9 @@ namespace DSLibrary.Stubs
                 {
                     context = listener.GetContext();
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception x) when (x is HttpListenerException || x is ObjectDisposedException)
                 {
+                    // stopped
                     return;
                 }
 
