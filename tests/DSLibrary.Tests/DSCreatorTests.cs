@@ -13,13 +13,6 @@ namespace DSLibrary.Tests
         private static readonly X509Certificate2 Signer = TestData.Certificate("Signer");
         private static readonly X509Certificate2 CounterSigner = TestData.Certificate("Counter Signer");
 
-        private static string TempFile(string content = null)
-        {
-            string path = Path.GetTempFileName();
-            if (content != null) File.WriteAllText(path, content);
-            return path;
-        }
-
         private static void AssertSignedBy(XmlDocument xmlDoc, X509Certificate2 signer, params X509Certificate2[] counterSigners)
         {
             SignedCms signedCms = TestData.Signature(xmlDoc);
@@ -50,7 +43,7 @@ namespace DSLibrary.Tests
         [Fact]
         public void SignXML_FileType_File_WritesSignedXml()
         {
-            string input = TempFile(TestData.Document().OuterXml), output = TempFile();
+            string input = TestData.TempFile(TestData.Document().OuterXml), output = TestData.TempFile();
             DSCreator.SignXML(input, output, Signer, FileType.File);
 
             XmlDocument written = new XmlDocument();
@@ -61,7 +54,7 @@ namespace DSLibrary.Tests
         [Fact]
         public void SignXML_FileType_Picture_WritesPng()
         {
-            string input = TempFile(TestData.Document().OuterXml), output = TempFile();
+            string input = TestData.TempFile(TestData.Document().OuterXml), output = TestData.TempFile();
             DSCreator.SignXML(input, output, Signer, FileType.Picture);
 
             using (SKBitmap picture = SKBitmap.Decode(output))
@@ -75,7 +68,7 @@ namespace DSLibrary.Tests
         public void SignXML_MissingInputFile_NamesPath()
         {
             string missing = Path.Combine(Path.GetTempPath(), "no-such-input.xml");
-            SigningDSFailedException x = Assert.Throws<SigningDSFailedException>(() => DSCreator.SignXML(missing, TempFile(), Signer, FileType.File));
+            SigningDSFailedException x = Assert.Throws<SigningDSFailedException>(() => DSCreator.SignXML(missing, TestData.TempFile(), Signer, FileType.File));
             Assert.Contains(missing, x.Message);
         }
 
@@ -93,7 +86,7 @@ namespace DSLibrary.Tests
         {
             XmlDocument xmlDoc = TestData.Document();
             DSCreator.SignXML(xmlDoc, Signer);
-            string input = TempFile(xmlDoc.OuterXml), output = TempFile();
+            string input = TestData.TempFile(xmlDoc.OuterXml), output = TestData.TempFile();
             DSCreator.CounterSignXML(input, output, CounterSigner, FileType.File);
 
             XmlDocument written = new XmlDocument();

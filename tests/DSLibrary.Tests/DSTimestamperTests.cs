@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -85,8 +84,7 @@ namespace DSLibrary.Tests
         [Fact]
         public void SignXML_FileWithServer_WritesStampedXml()
         {
-            string input = Path.GetTempFileName(), output = Path.GetTempFileName();
-            File.WriteAllText(input, TestData.Document().OuterXml);
+            string input = TestData.TempFile(TestData.Document().OuterXml), output = TestData.TempFile();
             DSCreator.SignXML(input, output, Signer, server, FileType.File);
 
             XmlDocument written = new XmlDocument();

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -16,6 +17,13 @@ namespace DSLibrary.Tests
             {
                 return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pkcs12, ""), "", X509KeyStorageFlags.Exportable);
             }
+        }
+
+        internal static string TempFile(string content = null)
+        {
+            string path = Path.GetTempFileName();
+            if (content != null) File.WriteAllText(path, content);
+            return path;
         }
 
         internal static XmlDocument Document()
