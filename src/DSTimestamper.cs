@@ -165,15 +165,22 @@ namespace DSLibrary
 
                 int len = 0;
 
-                responseData = new byte[tsaResponse.ContentLength];
+                // ContentLength is -1 when the server sends none (chunked encoding): the buffer then grows
+                responseData = new byte[Math.Max(tsaResponse.ContentLength, 0)];
 
                 int read = 0;
 
                 do
                 {
-                    read = responseStream.Read(responseData, len, (int)(tsaResponse.ContentLength - len));
+                    if (len == responseData.Length && tsaResponse.ContentLength < 0)
+                    {
+                        Array.Resize(ref responseData, len + 4096);
+                    }
+                    read = responseStream.Read(responseData, len, responseData.Length - len);
                     len += read;
                 } while (read > 0);
+
+                Array.Resize(ref responseData, len);
 
                 responseStream.Close();
 

@@ -1,6 +1,7 @@
 // Stand-in for a timestamp server, for DSTimestamper's requests on this machine: it answers an
 // Authenticode-style time-stamp request (base64 text of its DER) with a PKCS#7 SignedData over
 // the request's content, signed at the current time by a self-signed certificate made at start.
+// It sends its answer with a content length, or in chunks (no content length) when made chunked.
 using System;
 using System.Formats.Asn1;
 using System.Net;
@@ -16,9 +17,11 @@ namespace DSLibrary.Stubs
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly X509Certificate2 certificate;
+        private readonly bool chunked;
 
-        public TimestampServer(string prefix)
+        public TimestampServer(string prefix, bool chunked = false)
         {
+            this.chunked = chunked;
             listener.Prefixes.Add(prefix);
             CertificateRequest request = new CertificateRequest("CN=Stand-in Timestamp Server", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
@@ -71,7 +74,11 @@ namespace DSLibrary.Stubs
                     context.Response.StatusCode = 400;
                 }
 
-                context.Response.ContentLength64 = answer.Length;
+                context.Response.SendChunked = chunked;
+                if (!chunked)
+                {
+                    context.Response.ContentLength64 = answer.Length;
+                }
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
                 context.Response.Close();
             }

@@ -14,12 +14,15 @@ namespace DSLibrary.Tests
     public sealed class TimestampServerFixture : IDisposable
     {
         public readonly Uri Url = new Uri(string.Format("http://127.0.0.1:{0}/", FreePort()));
-        private readonly TimestampServer server;
+        public readonly Uri ChunkedUrl = new Uri(string.Format("http://127.0.0.1:{0}/", FreePort()));
+        private readonly TimestampServer server, chunkedServer;
 
         public TimestampServerFixture()
         {
             server = new TimestampServer(Url.ToString());
             server.Start();
+            chunkedServer = new TimestampServer(ChunkedUrl.ToString(), true);
+            chunkedServer.Start();
         }
 
         public static int FreePort()
@@ -34,6 +37,7 @@ namespace DSLibrary.Tests
         public void Dispose()
         {
             server.Stop();
+            chunkedServer.Stop();
         }
     }
 
@@ -41,11 +45,12 @@ namespace DSLibrary.Tests
     {
         private static readonly X509Certificate2 Signer = TestData.Certificate("Signer");
         private static readonly X509Certificate2 CounterSigner = TestData.Certificate("Counter Signer");
-        private readonly Uri server;
+        private readonly Uri server, chunkedServer;
 
         public DSTimestamperTests(TimestampServerFixture fixture)
         {
             server = fixture.Url;
+            chunkedServer = fixture.ChunkedUrl;
         }
 
         private static SignerInfo Stamp(SignedCms signature)
@@ -61,11 +66,13 @@ namespace DSLibrary.Tests
             Assert.InRange(time, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
-        [Fact]
-        public void SignXML_WithServer_AddsVerifiableStamp()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SignXML_WithServer_AddsVerifiableStamp(bool answersChunked)
         {
             XmlDocument xmlDoc = TestData.Document();
-            DSCreator.SignXML(xmlDoc, Signer, server);
+            DSCreator.SignXML(xmlDoc, Signer, answersChunked ? chunkedServer : server);
             SignedCms signature = TestData.Signature(xmlDoc);
             signature.CheckSignature(true);
             AssertStampedNow(signature);
