@@ -117,7 +117,14 @@ namespace DSLibrary
                     // don't write
                     break;
                 case XmlNodeType.Text:
+                case XmlNodeType.CDATA:
                     builder.Append(node.Value.Trim());
+                    break;
+                case XmlNodeType.EntityReference:
+                    foreach (XmlNode c in node.ChildNodes)
+                    {
+                        write(c, builder);
+                    }
                     break;
                 case XmlNodeType.Element:
                     if (node.Name == "Signature" && node.ParentNode.Equals(node.OwnerDocument.DocumentElement))

@@ -25,6 +25,8 @@ namespace DSLibrary.Tests
             Assert.Equal(digest, Digest("<a>\n  <b x=\" 1 \">  text </b>\n  <Signature>anything</Signature>\n</a>"));
             Assert.NotEqual(digest, Digest("<a><b x=\"1\">texts</b></a>"));
             Assert.NotEqual(digest, Digest("<a><b x=\"1\">text<Signature/></b></a>"));
+            Assert.NotEqual(Digest("<a><![CDATA[30 days]]></a>"), Digest("<a><![CDATA[300 days]]></a>"));
+            Assert.NotEqual(Digest("<!DOCTYPE a [<!ENTITY e \"30 days\">]><a>&e;</a>"), Digest("<!DOCTYPE a [<!ENTITY e \"300 days\">]><a>&e;</a>"));
         }
 
         [Fact]
