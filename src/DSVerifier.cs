@@ -111,7 +111,7 @@ namespace DSLibrary
         public static string GetAllowedNamespacesFromSignature(SignedCms signature, bool fromCounterSignature)
         {
             string allowedNamespaces = null;
-            r allowedEntry = null;
+            GeneralName allowedEntry = null;
 
             if (!fromCounterSignature)
             {
@@ -124,13 +124,13 @@ namespace DSLibrary
                 .OfType<SignerInfo>()
                 .Select(signerInfo => signerInfo.Certificate)
                 .Where(certificate => certificate.Extensions.OfType<X509Extension>().Any(extension => extension.Oid.Value == au.le(29219)))
-                .Select(certificate => new q(certificate.Extensions.OfType<X509Extension>().First(extension => extension.Oid.Value == au.le(29219))));
+                .Select(certificate => new GeneralNames(certificate.Extensions.OfType<X509Extension>().First(extension => extension.Oid.Value == au.le(29219))));
 
-            foreach (q alternativeNames in alternativeNamesOfCounterSigners)
+            foreach (GeneralNames alternativeNames in alternativeNamesOfCounterSigners)
             {
-                r entry = alternativeNames.od
-                    .Where(name => name.of != null && (int)name.oe == ax.lh(1))
-                    .FirstOrDefault(name => name.of.om.Value == au.le(29643));
+                GeneralName entry = alternativeNames.Names
+                    .Where(name => name.OtherName != null && (int)name.Choice == ax.lh(1))
+                    .FirstOrDefault(name => name.OtherName.TypeId.Value == au.le(29643));
                 if (entry != null && allowedEntry == null)
                 {
                     allowedEntry = entry;
@@ -145,7 +145,7 @@ namespace DSLibrary
 
             if (allowedEntry != null)
             {
-                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.of.oo);
+                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.OtherName.Value);
             }
             return allowedNamespaces;
         }
@@ -153,22 +153,22 @@ namespace DSLibrary
         public static string GetAllowedNamespacesFromCertificate(X509Certificate2 certificate)
         {
             string allowedNamespaces = null;
-            r allowedEntry = null;
+            GeneralName allowedEntry = null;
 
             X509Extension alternativeNameExtension = certificate.Extensions
                 .OfType<X509Extension>()
                 .FirstOrDefault(extension => extension.Oid.Value == au.le(29219));
             if (alternativeNameExtension != null)
             {
-                q alternativeNames = new q(alternativeNameExtension);
-                allowedEntry = alternativeNames.od
-                    .Where(name => name.of != null && (int)name.oe == ax.lh(1))
-                    .FirstOrDefault(name => name.of.om.Value == au.le(29643));
+                GeneralNames alternativeNames = new GeneralNames(alternativeNameExtension);
+                allowedEntry = alternativeNames.Names
+                    .Where(name => name.OtherName != null && (int)name.Choice == ax.lh(1))
+                    .FirstOrDefault(name => name.OtherName.TypeId.Value == au.le(29643));
             }
 
             if (allowedEntry != null)
             {
-                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.of.oo);
+                allowedNamespaces = DSUtility.Utf8DerDecode(allowedEntry.OtherName.Value);
             }
             return allowedNamespaces;
         }

@@ -5,13 +5,13 @@ namespace DSLibrary
     /// <summary>
     /// One GeneralName of a subjectAltName extension.
     /// </summary>
-    internal class r
+    internal class GeneralName
     {
         // the GeneralName choice: its context tag number
-        internal GeneralNameChoice oe;
+        internal GeneralNameChoice Choice;
 
         // only for an otherName, else null
-        internal OtherName of;
+        internal OtherName OtherName;
     }
 
     // the other choices keep their tag number without a name
@@ -23,9 +23,9 @@ namespace DSLibrary
     internal class OtherName
     {
         // type-id
-        internal Oid om;
+        internal Oid TypeId;
 
         // the DER of the value inside its [0] wrapper
-        internal byte[] oo;
+        internal byte[] Value;
     }
 }
