@@ -19,27 +19,27 @@ namespace DSLibrary
             try
             {
                 XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
-                namespaceManager.AddNamespace(au.le(29478), xmlDoc.DocumentElement.NamespaceURI);
-                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(au.le(29475), namespaceManager) as XmlElement;
+                namespaceManager.AddNamespace(HiddenStrings.Get(29478), xmlDoc.DocumentElement.NamespaceURI);
+                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(HiddenStrings.Get(29475), namespaceManager) as XmlElement;
                 if (signatureElement == null)
                 {
-                    throw new DSVerificationFailedException(au.le(29609));
+                    throw new DSVerificationFailedException(HiddenStrings.Get(29609));
                 }
 
                 byte[] digest = DSUtility.GetXMLDigest(xmlDoc);
                 ContentInfo contentInfo = new ContentInfo(digest);
-                SignedCms signedCms = new SignedCms(contentInfo, ax.lh(1) != 0);
+                SignedCms signedCms = new SignedCms(contentInfo, HiddenNumbers.Get(1) != 0);
                 byte[] encodedSignature = DSUtility.PEMDecode(signatureElement.InnerText);
                 signedCms.Decode(encodedSignature);
-                signedCms.CheckSignature(ax.lh(1) != 0);
-                if (signedCms.SignerInfos.Count > ax.lh(1))
+                signedCms.CheckSignature(HiddenNumbers.Get(1) != 0);
+                if (signedCms.SignerInfos.Count > HiddenNumbers.Get(1))
                 {
-                    throw new DSVerificationFailedException(au.le(29626));
+                    throw new DSVerificationFailedException(HiddenStrings.Get(29626));
                 }
             }
             catch (Exception ex)
             {
-                throw new DSVerificationFailedException(string.Format(au.le(29666), ex.Message), ex);
+                throw new DSVerificationFailedException(string.Format(HiddenStrings.Get(29666), ex.Message), ex);
             }
         }
 
@@ -66,9 +66,9 @@ namespace DSLibrary
             }
             catch (Exception)
             {
-                return ax.lh(0) != 0;
+                return HiddenNumbers.Get(0) != 0;
             }
-            return ax.lh(1) != 0;
+            return HiddenNumbers.Get(1) != 0;
         }
 
         public static bool TryVerifyXMLSignature(string inputFile)
@@ -79,9 +79,9 @@ namespace DSLibrary
             }
             catch (Exception)
             {
-                return ax.lh(0) != 0;
+                return HiddenNumbers.Get(0) != 0;
             }
-            return ax.lh(1) != 0;
+            return HiddenNumbers.Get(1) != 0;
         }
 
         public static SignedCms GetXMLSignature(XmlDocument xmlDoc)
@@ -90,11 +90,11 @@ namespace DSLibrary
             try
             {
                 XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
-                namespaceManager.AddNamespace(au.le(29478), xmlDoc.DocumentElement.NamespaceURI);
-                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(au.le(29475), namespaceManager) as XmlElement;
+                namespaceManager.AddNamespace(HiddenStrings.Get(29478), xmlDoc.DocumentElement.NamespaceURI);
+                XmlElement signatureElement = xmlDoc.DocumentElement.SelectSingleNode(HiddenStrings.Get(29475), namespaceManager) as XmlElement;
                 if (signatureElement == null)
                 {
-                    throw new DSVerificationFailedException(au.le(29609));
+                    throw new DSVerificationFailedException(HiddenStrings.Get(29609));
                 }
 
                 signedCms = new SignedCms();
@@ -115,22 +115,22 @@ namespace DSLibrary
 
             if (!fromCounterSignature)
             {
-                X509Certificate2 certificate = signature.SignerInfos[ax.lh(0)].Certificate;
+                X509Certificate2 certificate = signature.SignerInfos[HiddenNumbers.Get(0)].Certificate;
                 allowedNamespaces = GetAllowedNamespacesFromCertificate(certificate);
                 return allowedNamespaces;
             }
 
-            var alternativeNamesOfCounterSigners = signature.SignerInfos[ax.lh(0)].CounterSignerInfos
+            var alternativeNamesOfCounterSigners = signature.SignerInfos[HiddenNumbers.Get(0)].CounterSignerInfos
                 .OfType<SignerInfo>()
                 .Select(signerInfo => signerInfo.Certificate)
-                .Where(certificate => certificate.Extensions.OfType<X509Extension>().Any(extension => extension.Oid.Value == au.le(29219)))
-                .Select(certificate => new GeneralNames(certificate.Extensions.OfType<X509Extension>().First(extension => extension.Oid.Value == au.le(29219))));
+                .Where(certificate => certificate.Extensions.OfType<X509Extension>().Any(extension => extension.Oid.Value == HiddenStrings.Get(29219)))
+                .Select(certificate => new GeneralNames(certificate.Extensions.OfType<X509Extension>().First(extension => extension.Oid.Value == HiddenStrings.Get(29219))));
 
             foreach (GeneralNames alternativeNames in alternativeNamesOfCounterSigners)
             {
                 GeneralName entry = alternativeNames.Names
-                    .Where(name => name.OtherName != null && (int)name.Choice == ax.lh(1))
-                    .FirstOrDefault(name => name.OtherName.TypeId.Value == au.le(29643));
+                    .Where(name => name.OtherName != null && (int)name.Choice == HiddenNumbers.Get(1))
+                    .FirstOrDefault(name => name.OtherName.TypeId.Value == HiddenStrings.Get(29643));
                 if (entry != null && allowedEntry == null)
                 {
                     allowedEntry = entry;
@@ -157,13 +157,13 @@ namespace DSLibrary
 
             X509Extension alternativeNameExtension = certificate.Extensions
                 .OfType<X509Extension>()
-                .FirstOrDefault(extension => extension.Oid.Value == au.le(29219));
+                .FirstOrDefault(extension => extension.Oid.Value == HiddenStrings.Get(29219));
             if (alternativeNameExtension != null)
             {
                 GeneralNames alternativeNames = new GeneralNames(alternativeNameExtension);
                 allowedEntry = alternativeNames.Names
-                    .Where(name => name.OtherName != null && (int)name.Choice == ax.lh(1))
-                    .FirstOrDefault(name => name.OtherName.TypeId.Value == au.le(29643));
+                    .Where(name => name.OtherName != null && (int)name.Choice == HiddenNumbers.Get(1))
+                    .FirstOrDefault(name => name.OtherName.TypeId.Value == HiddenStrings.Get(29643));
             }
 
             if (allowedEntry != null)

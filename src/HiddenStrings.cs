@@ -6,9 +6,9 @@ namespace DSLibrary
     /// Stand-in for the hidden string table that DSVerifier reads by number. The table is not
     /// part of these sources, so every call fails.
     /// </summary>
-    internal static class au
+    internal static class HiddenStrings
     {
-        internal static string le(int index)
+        internal static string Get(int index)
         {
             throw new NotSupportedException("The hidden string table is not part of these sources.");
         }

@@ -6,9 +6,9 @@ namespace DSLibrary
     /// Stand-in for the hidden number table that DSVerifier reads by number. The table is not
     /// part of these sources, so every call fails.
     /// </summary>
-    internal static class ax
+    internal static class HiddenNumbers
     {
-        internal static int lh(int index)
+        internal static int Get(int index)
         {
             throw new NotSupportedException("The hidden number table is not part of these sources.");
         }
