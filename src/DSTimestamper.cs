@@ -185,9 +185,7 @@ namespace DSLibrary
                 responseStream.Close();
 
                 string base64 = Encoding.ASCII.GetString(responseData);
-                byte[] ret = Convert.FromBase64String(base64);
-
-                return ret;
+                return Convert.FromBase64String(base64);
             }
             catch (WebException we)
             {
@@ -261,7 +259,7 @@ namespace DSLibrary
                     {
                         if (hasher != null)
                         {
-                            ((IDisposable)hasher).Dispose();
+                            hasher.Dispose();
                         }
                     }
 
